@@ -1533,8 +1533,6 @@ namespace lorbeLor
         {
             try
             {
-                string IphoneNotification = "";
-                string AndroidNotification = "";
                 SysConfig SysConfig = GetSysConfig();
                 int Triggerinterval = 0;
                 string strnow = DateTime.Now.ToString("yyMMddHHmmss");
@@ -1573,6 +1571,8 @@ namespace lorbeLor
                 List<ExcelNotificationResult> Reslst = new List<ExcelNotificationResult>();
                 for (var i = 0; i < PushMarketingNotificationlst.Count; i++)
                 {
+                    string IphoneNotification = "";
+                    string AndroidNotification = "";
                     NotficationResult res = new NotficationResult();
                     // Only the first Pushed_Notifications row per ThreadID is used, and duplicate
                     // rows are ignored. A missing row leaves every count at zero except Total.
@@ -1637,8 +1637,6 @@ namespace lorbeLor
                     PayLoadData AndroidpayLoadData = new PayLoadData();
                     IphonePayLoadData IphonepayLoadData = new IphonePayLoadData();
                     // Only one payload is parsed, and Android wins when both exist.
-                    // AndroidNotification and IphoneNotification are declared outside the loop, so
-                    // a thread with no devices reuses the previous thread's payload.
                     if (AndroidNotification != "")
                     {
                         AndroidpayLoadData = JsonConvert.DeserializeObject<PayLoadData>(AndroidNotification);
@@ -1670,11 +1668,9 @@ namespace lorbeLor
                     }
                     string Date = FormatDates(PushMarketingNotificationlst[i].DateCreated);
 
-                    // Accuracy divides longs before multiplying by 100, so any count below Total
-                    // gives 0 and an equal count gives 100. For example, 150 counted of 200 total
-                    // gives 150/200 = 0 in integer division, then 0 * 100 = 0. A Total of zero
-                    // throws here and ends the whole report through the outer catch.
-                    double Accuracy = (Math.Round((Convert.ToDouble(((res.SuccessIphones + res.FailedIphones + res.SuccessAndroid + res.FailedAndroid) / res.Total) * 100))));
+                    // Accuracy is the share of Total with a device result, in whole percent. For
+                    // example, 150 counted of 200 total gives 75.
+                    double Accuracy = (Math.Round((Convert.ToDouble(res.SuccessIphones + res.FailedIphones + res.SuccessAndroid + res.FailedAndroid) / Convert.ToDouble(res.Total) * 100)));
                     // Delivery ratio converts to double before dividing, so it keeps fractions.
                     // For example, 150 successes of 200 gives 75.00. A Total of zero yields NaN or
                     // infinity, not an exception.
