@@ -37,18 +37,26 @@ def is_procedure(tokens):
     return words[:1] == ['create'] and words[1:] in (['proc'], ['procedure'])
 
 
+def ends_statement(current, text, word):
+    """Whether a token outside parentheses ends the statement so far: a semicolon, or a statement
+    keyword other than the SELECT of INSERT ... SELECT or of a UNION."""
+    if not current or is_procedure(current):
+        return False
+    if word == 'select':
+        return (current[0][1].lower() not in ('insert', 'create')
+                and current[-1][1].lower() not in ('union', 'all', 'except', 'intersect'))
+    return text == ';' or word in STARTERS
+
+
 def statements(sql):
-    """Splits a batch at semicolons and where a statement keyword starts outside parentheses.
-    CREATE PROCEDURE takes the rest of the batch, as in T-SQL."""
+    """Splits a batch into statements, each a list of (kind, text) tokens. CREATE PROCEDURE takes
+    the rest of the batch, as in T-SQL."""
     result, current, depth = [], [], 0
     for match in TOKEN.finditer(sql):
         kind, text = match.lastgroup, match.group()
-        word = text.lower() if kind == 'name' else ''
         if kind == 'space':
             continue
-        if current and depth == 0 and not is_procedure(current) and (text == ';' or word in STARTERS and not (
-                word == 'select' and (current[0][1].lower() in ('insert', 'create')
-                                      or current[-1][1].lower() in ('union', 'all', 'except', 'intersect')))):
+        if depth == 0 and ends_statement(current, text, text.lower() if kind == 'name' else ''):
             result.append(current)
             current = []
         depth += (text == '(') - (text == ')') if kind == 'op' else 0
@@ -88,8 +96,11 @@ def translate(tokens):
             out[-1] = 'INTEGER PRIMARY KEY AUTOINCREMENT'
             i += 6 if following[0] == '(' else 1
             continue
-        elif low == '(' and following[:2] == ['max', ')']:
-            i += 3
+        elif kind == 'name' and low in ('nvarchar', 'varchar', 'nchar', 'char') and tokens[0][1].lower() == 'create':
+            # Text compares ignoring case, as in SQL Server's default collation; (max) has no SQLite form.
+            sized = following[0] == '('
+            out += [text] + ([t for k, t in tokens[i + 1:i + 4]] if sized and following[1] != 'max' else []) + ['COLLATE', 'NOCASE']
+            i += 4 if sized else 1
             continue
         elif low == '(' and following[0] == ')' and [text.lower() for text in out[-1:]] == ['in']:
             raise SqlError("Incorrect syntax near ')'.")

@@ -42,6 +42,7 @@ namespace lorbeLor.Tests
             Servers.Execute(client, 100, 201, "Active", DaysAgo(3), 3);
             Servers.Execute(client, 300, 400, "Active", DaysAgo(5), 1);
             Servers.Execute(client, 300, 401, "Active", DaysAgo(5), 1);
+            Servers.Execute(client, 300, 402, "Active", DaysAgo(5), 1);
             string action = "insert into Users_Actions (UserID, Description, Amount, AdditionalInfo, DateCreated) values (@p0, @p1, @p2, @p3, @p4)";
             Servers.Execute(action, 200, "Pay", 10, "", DaysAgo(3));
             Servers.Execute(action, 200, "Pay", 10, "", DaysAgo(2));
