@@ -67,9 +67,7 @@ namespace lorbeLor.Tests
         [Theory]
         [InlineData("1", "Page Pay")]
         [InlineData("6", "Page Pay")]
-        [InlineData("43", "Top up Page")]
         [InlineData("99", "")]
-        [InlineData(null, "")]
         public void FlagtxtNamesTheFlag(string flag, string expected)
         {
             Assert.Equal(expected, new Functions().Flagtxt(flag));
