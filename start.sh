@@ -15,4 +15,4 @@ pids=$!
 /usr/bin/python3 -m aiosmtpd -n -l 127.0.0.1:2525 -c aiosmtpd.handlers.Mailbox run/maildir &
 pids="$pids $!"
 until (exec 3<>/dev/tcp/127.0.0.1/14330) 2>/dev/null; do sleep 0.2; done
-MONO_IOMAP=all mono-service --no-daemon -d:"$PWD/run/bin" "$PWD/run/bin/StatsGenerator.exe"
+mono-service --no-daemon -d:"$PWD/run/bin" "$PWD/run/bin/StatsGenerator.exe"
