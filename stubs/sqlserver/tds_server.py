@@ -438,8 +438,6 @@ class Session(socketserver.BaseRequestHandler):
                 self.packet_size = requested
             else:
                 with lock:
-                    if reset and database.in_transaction:
-                        database.execute('ROLLBACK')
                     reply = envchange(18, b'\0', b'\0') if reset else b''
                     if kind == 1:
                         reply += run(data[struct.unpack_from('<I', data)[0]:].decode('utf-16-le'), {}, 0xFD)
