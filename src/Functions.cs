@@ -67,6 +67,7 @@ namespace lorbeLor
                 cmd4Insert.Parameters.AddWithValue("@Description", Text);
                 cmd4Insert.Parameters.AddWithValue("@DateLog", Datelog);
                 cmd4Insert.ExecuteNonQuery();
+                Conn.Close();
                 return true;
 
             }
@@ -101,6 +102,7 @@ namespace lorbeLor
                 cmd4Insert.Parameters.AddWithValue("@Description", exception.Message);
                 cmd4Insert.Parameters.AddWithValue("@DateLog", Datelog);
                 cmd4Insert.ExecuteNonQuery();
+                Conn.Close();
                 return true;
             }
             catch (Exception)
@@ -1686,9 +1688,9 @@ namespace lorbeLor
                     // 240115143012 with an interval of 2 gives 2024011516 followed by 0000.
                     string From = Datet.ToString("yyyyMMddHH") + "0000";
                     string To = datef.ToString("yyyyMMddHH") + "0000";
-                    // Convert.ToInt32 reads a null ID as 0 but throws on non-numeric text. An
-                    // iPhone-only thread with no ID reaches here as an empty string, which throws.
-                    int CurrentFlag = Convert.ToInt32(AndroidpayLoadData.ID);
+                    // A null or empty ID, as for a thread with no pushed results or no ID in its
+                    // payload, reads as 0. Other non-numeric text throws.
+                    int CurrentFlag = AndroidpayLoadData.ID == "" ? 0 : Convert.ToInt32(AndroidpayLoadData.ID);
                     decimal TriggerCount = GetTriggerCount(To, From, CurrentFlag);
                     ExcelNotificationResult Exc = new ExcelNotificationResult();
 

@@ -19,10 +19,15 @@ namespace lorbeLor.Tests
             string text = new string('x', 9000);
             Functions functions = new Functions();
 
-            Assert.True(functions.InsertLogs("LogsTest", text));
-            Assert.True(functions.InsertErrorLogs("LogsErrorTest", new Exception("failed")));
+            // More rows than LogsConnection's pool holds (Max Pool Size=20 in the tests' App.config).
+            for (int i = 0; i < 21; i++)
+            {
+                Assert.True(functions.InsertLogs("LogsTest", text));
+                Assert.True(functions.InsertErrorLogs("LogsErrorTest", new Exception("failed")));
+            }
 
             var rows = Servers.Query("select FunctionName, ApplicationName, Description, Date from StatsGenerator_Logs where FunctionName in (@p0, @p1) order by id", "LogsTest", "LogsErrorTest");
+            Assert.Equal(42, rows.Count);
             Assert.Equal(new object[] { "LogsTest", "StatsGenerator1", text }, rows[0].Take(3));
             Assert.Equal(new object[] { "LogsErrorTest", "StatsGenerator1", "failed" }, rows[1].Take(3));
             Assert.Matches("^[0-9]{12}$", (string)rows[0][3]);

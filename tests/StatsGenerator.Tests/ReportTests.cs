@@ -40,6 +40,8 @@ namespace lorbeLor.Tests
             string client = "insert into Users_Ambassadors_Clients (AmbassadorUserID, ClientUserID, Status, DateAdded, DateTreated, cycle) values (@p0, @p1, @p2, @p3, @p3, @p4)";
             Servers.Execute(client, 100, 200, "Active", DaysAgo(3), 0);
             Servers.Execute(client, 100, 201, "Active", DaysAgo(3), 3);
+            // Client 202 has no user_master row.
+            Servers.Execute(client, 100, 202, "Active", DaysAgo(4), 0);
             Servers.Execute(client, 300, 400, "Active", DaysAgo(5), 1);
             Servers.Execute(client, 300, 401, "Active", DaysAgo(5), 1);
             Servers.Execute(client, 300, 402, "Active", DaysAgo(5), 1);
@@ -56,7 +58,8 @@ namespace lorbeLor.Tests
             new StatsGenerator().RunCycle();
 
             string expected = "AmbassadorUserID,AmbassadorName,AmbassadorMobileNO,ClientUserID,ChildName,ChildMobileNO,Type,cycle,Actions,Day,\r\n"
-                + "100,Amal Haddad,0501234567,200,Basel Nasser,0507654321,Regular,Demo cycle,Pay/Top up,3,\r\n\r\n\r\n\r\n\r\n"
+                + "100,Amal Haddad,0501234567,200,Basel Nasser,0507654321,Regular,Demo cycle,Pay/Top up,3,\r\n"
+                + "100,Amal Haddad,0501234567,202, ,,Regular,Demo cycle,,4,\r\n\r\n\r\n\r\n\r\n"
                 + "AmbassadorUserID,AmbassadorName,AmbassadorMobileNO,Type,cycle,Unique Actions,Minimum Amount,Minimum Actions,Day,\r\n"
                 + "300,Carla Rizk,0509999999,Professional,1,2,50.00,2,10,\r\n\r\n\r\n\r\n\r\n";
             string report = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "App_Data", "AmbassadorReport", "AmbassadorReport(" + today + ").csv"));
@@ -77,6 +80,8 @@ namespace lorbeLor.Tests
             Servers.Execute(campaign, "Summer", "thread2", yesterday.AddHours(14).ToString("yyMMddHHmmss"), 300);
             Servers.Execute(campaign, "Small", "thread3", yesterday.AddHours(9).ToString("yyMMddHHmmss"), 200);
             Servers.Execute(campaign, "Old", "thread4", yesterday.AddDays(-1).ToString("yyMMddHHmmss"), 900);
+            // thread5 has no Pushed_Notifications row.
+            Servers.Execute(campaign, "Not pushed yet", "thread5", yesterday.AddHours(16).ToString("yyMMddHHmmss"), 400);
             string android = "{\"DeviceType\":\"Android\",\"isSent\":true,\"PayLoad\":\"{\\\"alert\\\":\\\"Hello\\\",\\\"ID\\\":\\\"7\\\"}\"}";
             string iphone = "{\"DeviceType\":\"iPhone\",\"isSent\":false,\"PayLoad\":\"\"}";
             string iphone2 = "{\"DeviceType\":\"iPad\",\"isSent\":true,\"PayLoad\":\"{\\\"aps\\\":{\\\"alert\\\":\\\"Bonjour\\\"},\\\"ID\\\":\\\"9\\\"}\"}";
@@ -94,7 +99,8 @@ namespace lorbeLor.Tests
             new StatsGenerator().RunCycle();
 
             string date = yesterday.ToString("dd-MM-yyyy");
-            string lines = (date + ",\"Hello\",250,80,60,0,50,150,0,2\r\n" + date + ",\"Bonjour\",300,10,10,30,0,0,0,1\r\n").Replace("\r\n", Environment.NewLine);
+            string lines = (date + ",\"Hello\",250,80,60,0,50,150,0,2\r\n" + date + ",\"Bonjour\",300,10,10,30,0,0,0,1\r\n"
+                + date + ",\"\",400,0,0,0,0,0,0,0\r\n").Replace("\r\n", Environment.NewLine);
             string expected = "Date,Text,All,Accuracy,Delivery ratio,iOS✔,iOS✗,Android✔,Android✗,Trigger Count" + Environment.NewLine + lines;
             string mail = servers.Mails().Single();
             Assert.Contains("To: notifications@localhost", mail);
