@@ -134,9 +134,10 @@ namespace lorbeLor
 
         public bool ExecuteQuery(string Query)
         {
+            SqlConnection Conexion = null;
             try
             {
-                SqlConnection Conexion = new SqlConnection(connection);
+                Conexion = new SqlConnection(connection);
                 SqlCommand cmd = new SqlCommand(Query, Conexion);
                 if (Conexion.State == ConnectionState.Open)
                 {
@@ -149,6 +150,10 @@ namespace lorbeLor
             }
             catch (Exception e)
             {
+                if (Conexion != null)
+                {
+                    Conexion.Close();
+                }
                 Functions obj = new Functions();
                 obj.InsertErrorLogs("Error Log", e);
                 return false;
@@ -251,8 +256,9 @@ namespace lorbeLor
         }
 
         /// <summary>
-        /// Returns whether this instance's own row is ON. It also records a heartbeat and, per
-        /// configuration, either switches over for stalled peers or only raises notices.
+        /// Returns whether this instance's own row is ON or it took over from a stalled peer. It
+        /// also records a heartbeat and, per configuration, either switches over for stalled peers
+        /// or only raises notices.
         /// </summary>
         public bool checkSrvMaintenanceAndProcess()
         {
@@ -281,7 +287,8 @@ namespace lorbeLor
                         //Current Service
                         if (service.srv_name.Trim().ToLower().Equals(srvName.Trim().ToLower()))
                         {
-                            msgSrv = doContinueProcess(service.srv_status);
+                            // A take-over from a peer listed earlier has already set msgSrv.
+                            msgSrv = msgSrv || doContinueProcess(service.srv_status);
                         }
 
 
@@ -1418,6 +1425,10 @@ namespace lorbeLor
                 Attachment data = new Attachment(file, Name);
                 msg.Attachments.Add(data);
                 SMTPServer.Send(msg);
+                // Mono's MailMessage.Dispose leaves the attachment's stream open.
+                file.Dispose();
+                msg.Dispose();
+                SMTPServer.Dispose();
 
                 InsertLogs("SendNewMail", "Email Sent to: " + strTo + ",Subject: " + strSubject + ", Name: " + Name + " .");
                 return true;
@@ -1525,9 +1536,11 @@ namespace lorbeLor
                     Conexion.Close();
                 }
             }
-            catch (Exception)
+            catch (Exception e)
             {
                 Conexion.Close();
+                Functions obj = new Functions();
+                obj.InsertErrorLogs("Error Log", e);
             }
         }
 

@@ -1,5 +1,6 @@
 using Models;
 using System;
+using System.IO;
 using System.Linq;
 using Xunit;
 
@@ -33,13 +34,28 @@ namespace lorbeLor.Tests
             Assert.Matches("^[0-9]{12}$", (string)rows[0][3]);
         }
 
+        private static int ConnectionsToStandIn()
+        {
+            // Established TCP connections (state 01) to 127.0.0.1:14331, as Linux lists them.
+            return File.ReadLines("/proc/net/tcp").Select(line => line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)).Count(fields => fields[2] == "0100007F:37FB" && fields[3] == "01");
+        }
+
         [Fact]
         public void ValidQueryKeepsNothingAndExecuteQueryKeepsItsChange()
         {
             Functions functions = new Functions();
 
             Assert.True(functions.ValidQuery("insert into Users_Ambassadors (AmbassadorUserID, Type, Status, cycle, Professional_MinimumAmount, Professional_MinimumUsers) values (1, 0, 'Active', 0, 0, 0)"));
-            Assert.False(functions.ValidQuery("insert into NoSuchTable values (1)"));
+            // A failed statement gives its connection back to the pool, so the next one reuses it.
+            // The pool also takes back a connection that was dropped open once it is collected:
+            // collecting first makes a collection during the loop unlikely.
+            GC.Collect();
+            int connections = ConnectionsToStandIn();
+            for (int i = 0; i < 10; i++)
+            {
+                Assert.False(functions.ValidQuery("insert into NoSuchTable values (1)"));
+            }
+            Assert.InRange(ConnectionsToStandIn() - connections, 0, 1);
             Assert.Empty(Servers.Query("select id from Users_Ambassadors"));
 
             Assert.True(functions.ExecuteQuery("insert into Users_Ambassadors (AmbassadorUserID, Type, Status, cycle, Professional_MinimumAmount, Professional_MinimumUsers) values (1, 0, 'Active', 0, 0, 0)"));

@@ -107,10 +107,6 @@ namespace lorbeLor.Tests
             Assert.Contains("Subject: Notification Report", mail);
             Assert.Equal(expected, Servers.Attachment(mail, "\"NotificationReport(" + today + ").csv\"").TrimStart('\uFEFF'));
 
-            // SendNewMail leaves the attachment's file open until the collector closes it, as it
-            // does in the service long before the next day's report.
-            GC.Collect();
-            GC.WaitForPendingFinalizers();
             Assert.True(new Functions().ExportResultPushedNot());
 
             string report = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "App_Data", "ixriRioMarketingNotifications.csv"));
