@@ -51,7 +51,6 @@ namespace lorbeLor
             try
             {
                 string Datelog = DateTime.Now.ToString("yyMMddHHmmss");//dateTime
-                string ApplicationName = srvName;
                 SqlConnection Conn = new SqlConnection(Logsconnection);
                 string QueryInsert = "Insert into StatsGenerator_Logs(ApplicationName,FunctionName,Description,Date) Values(@ApplicationName,@FunctionName,@Description,@DateLog)";
                 SqlCommand cmd4Insert = new SqlCommand(QueryInsert, Conn);
@@ -62,7 +61,7 @@ namespace lorbeLor
                 Conn.Open();
                 cmd4Insert.CommandText = QueryInsert;
                 cmd4Insert.Parameters.Clear();
-                cmd4Insert.Parameters.AddWithValue("@ApplicationName", ApplicationName);
+                cmd4Insert.Parameters.AddWithValue("@ApplicationName", srvName);
                 cmd4Insert.Parameters.AddWithValue("@FunctionName", Function);
                 cmd4Insert.Parameters.AddWithValue("@Description", Text);
                 cmd4Insert.Parameters.AddWithValue("@DateLog", Datelog);
@@ -86,7 +85,6 @@ namespace lorbeLor
             try
             {
                 string Datelog = DateTime.Now.ToString("yyMMddHHmmss");//dateTime
-                string ApplicationName = srvName;
                 SqlConnection Conn = new SqlConnection(Logsconnection);
                 string QueryInsert = "Insert into StatsGenerator_Logs(ApplicationName,FunctionName,Description,Date) Values(@ApplicationName,@FunctionName,@Description,@DateLog)";
                 SqlCommand cmd4Insert = new SqlCommand(QueryInsert, Conn);
@@ -97,7 +95,7 @@ namespace lorbeLor
                 Conn.Open();
                 cmd4Insert.CommandText = QueryInsert;
                 cmd4Insert.Parameters.Clear();
-                cmd4Insert.Parameters.AddWithValue("@ApplicationName", ApplicationName);
+                cmd4Insert.Parameters.AddWithValue("@ApplicationName", srvName);
                 cmd4Insert.Parameters.AddWithValue("@FunctionName", FunctionName);
                 cmd4Insert.Parameters.AddWithValue("@Description", exception.Message);
                 cmd4Insert.Parameters.AddWithValue("@DateLog", Datelog);
@@ -144,7 +142,7 @@ namespace lorbeLor
                     Conexion.Close();
                 }
                 Conexion.Open();
-                int Result = cmd.ExecuteNonQuery();
+                cmd.ExecuteNonQuery();
                 Conexion.Close();
                 return true;
             }
@@ -185,40 +183,30 @@ namespace lorbeLor
                 }
                 else if (strDate.Length == 14)
                 {
-                    string newDate = "";
                     strDate = strDate.Remove(0, 2);
                     try
                     {
-                        newDate =
-                            DateTime.ParseExact(strDate, "yyMMddHHmmss", System.Globalization.CultureInfo.InvariantCulture)
-                                .ToString("dd-MM-yyyy");
-                        return newDate;
+                        return DateTime.ParseExact(strDate, "yyMMddHHmmss", System.Globalization.CultureInfo.InvariantCulture)
+                            .ToString("dd-MM-yyyy");
                     }
                     catch
                     {
-                        newDate =
-                            DateTime.ParseExact(strDate, "yyMMddHHmmss", System.Globalization.CultureInfo.InvariantCulture)
-                                .ToString("dd-MM-yyyy");
-                        return newDate;
+                        return DateTime.ParseExact(strDate, "yyMMddHHmmss", System.Globalization.CultureInfo.InvariantCulture)
+                            .ToString("dd-MM-yyyy");
                     }
 
                 }
                 else if (strDate.Length == 12)
                 {
-                    string newDate = "";
                     try
                     {
-                        newDate =
-                            DateTime.ParseExact(strDate, "yyMMddHHmmss", System.Globalization.CultureInfo.InvariantCulture)
-                                .ToString("dd-MM-yyyy");
-                        return newDate;
+                        return DateTime.ParseExact(strDate, "yyMMddHHmmss", System.Globalization.CultureInfo.InvariantCulture)
+                            .ToString("dd-MM-yyyy");
                     }
                     catch
                     {
-                        newDate =
-                            DateTime.ParseExact(strDate, "yyyyMMddHHmm", System.Globalization.CultureInfo.InvariantCulture)
-                                .ToString("dd-MM-yyyy");
-                        return newDate;
+                        return DateTime.ParseExact(strDate, "yyyyMMddHHmm", System.Globalization.CultureInfo.InvariantCulture)
+                            .ToString("dd-MM-yyyy");
                     }
 
                 }
@@ -732,9 +720,7 @@ namespace lorbeLor
         public string GenerateRandomNumbers(int intDigits)
         {
             var KeyGen = new KeyGenerator { KeyLetters = "", KeyNumbers = "0123456789", KeyChars = intDigits };
-            var key = KeyGen.GeneratenNumeric();
-
-            return key;
+            return KeyGen.GeneratenNumeric();
         }
 
         public Int64 GetDiffrenceFrom(decimal UserID, string type)
@@ -832,9 +818,7 @@ namespace lorbeLor
                 InsertLogs("GetRegularChildAmbassadorUsers", "Getting Ambassador Users Child");
                 conn = new SqlConnection(connection);
                 cmd = new SqlCommand();
-                string query = null;
-
-                query = @"select Clients.ClientUserID,UA.AmbassadorUserID,CONCAT(UM.Fname, ' ', UM.Lname) As AmbassadorName,CONCAT(UMaster.Fname, ' ', UMaster.Lname) As ChildName,UM.MobileNo as AmbassadorMobileNO,UMaster.MobileNo as ChildMobileNO,
+                string query = @"select Clients.ClientUserID,UA.AmbassadorUserID,CONCAT(UM.Fname, ' ', UM.Lname) As AmbassadorName,CONCAT(UMaster.Fname, ' ', UMaster.Lname) As ChildName,UM.MobileNo as AmbassadorMobileNO,UMaster.MobileNo as ChildMobileNO,
                             UA.Type,UA.Status,UA.DateAdded,UA.DateTreated,Clients.cycle
                             from Users_Ambassadors UA
                             left join user_master UM on UM.UserID =UA.AmbassadorUserID
@@ -914,9 +898,7 @@ namespace lorbeLor
                 InsertLogs("GetProfessionalsAmbassador", "Getting Professionals Ambassador Users ");
                 conn = new SqlConnection(connection);
                 cmd = new SqlCommand();
-                string query = null;
-
-                query = @"select UA.AmbassadorUserID,CONCAT(UM.Fname, ' ', UM.Lname) As AmbassadorName,UM.MobileNo as AmbassadorMobileNO,Ua.Professional_MinimumAmount,Ua.Professional_MinimumUsers,
+                string query = @"select UA.AmbassadorUserID,CONCAT(UM.Fname, ' ', UM.Lname) As AmbassadorName,UM.MobileNo as AmbassadorMobileNO,Ua.Professional_MinimumAmount,Ua.Professional_MinimumUsers,
                         UA.Type,UA.Status,UA.DateAdded,UA.DateTreated,ua.cycle
                         from Users_Ambassadors UA
                         left join user_master UM on UM.UserID =UA.AmbassadorUserID                       
@@ -987,7 +969,6 @@ namespace lorbeLor
             try
             {
                 InsertLogs("RegularAmbassadorUsers", "Get Regular AmbassadorUsers");
-                string currentDate = DateTime.Now.ToString("dd/MM/yyyy");
                 DataTable Regulardt = new DataTable();
                 Regulardt.Columns.Add("AmbassadorUserID", typeof(string));
                 Regulardt.Columns.Add("AmbassadorName", typeof(string));
@@ -1011,13 +992,11 @@ namespace lorbeLor
                         List<Users_Ambassadors_Clients> CurrentAmbassadorChilds = AmbassadorChilds.Where(o => o.AmbassadorUserID == AmbassadorUserID).ToList();
                         foreach (Users_Ambassadors_Clients CurrentClient in CurrentAmbassadorChilds)
                         {
-                            List<AmbassadorActionsByDay> lstCurrentAmbassadorChildActions = new List<AmbassadorActionsByDay>();
-                            Int64 NumberofDays = 0;
-                            NumberofDays = GetDiffrenceFrom(CurrentClient.ClientUserID, "REGULAR");
+                            Int64 NumberofDays = GetDiffrenceFrom(CurrentClient.ClientUserID, "REGULAR");
                             // This value is computed but never written to the table.
                             Int64 Deshardays = config.Regular_DemoDuration - NumberofDays;
 
-                            lstCurrentAmbassadorChildActions = GetAmbassadorChildActions(CurrentClient.ClientUserID, NumberofDays);
+                            List<AmbassadorActionsByDay> lstCurrentAmbassadorChildActions = GetAmbassadorChildActions(CurrentClient.ClientUserID, NumberofDays);
                             // Distinct descriptions are joined with '/'. For example, Pay, Pay and
                             // Top up give Pay/Top up.
                             List<string> Actions = lstCurrentAmbassadorChildActions.Select(m => m.Description).Distinct().ToList();
@@ -1056,7 +1035,6 @@ namespace lorbeLor
             try
             {
                 InsertLogs("ProfessionalAmbassadorUsers", "Get  Professional AmbassadorUsers");
-                string currentDate = DateTime.Now.ToString("dd/MM/yyyy");
                 DataTable Professionaldt = new DataTable();
                 Professionaldt.Columns.Add("AmbassadorUserID", typeof(string));
                 Professionaldt.Columns.Add("AmbassadorName", typeof(string));
@@ -1071,10 +1049,8 @@ namespace lorbeLor
                 List<Users_Ambassadors> Professionalslist = GetProfessionalsAmbassador();
                 foreach (Users_Ambassadors Professional in Professionalslist)
                 {
-                    List<AmbassadorActionsByDay> lstCurrentAmbassadorActions = new List<AmbassadorActionsByDay>();
-                    Int64 NumberofDays = 0;
-                    NumberofDays = GetDiffrenceFrom(Professional.AmbassadorUserID, "PROFESSIONALS");
-                    lstCurrentAmbassadorActions = GetProfessionalAmbassadorActions(Professional.AmbassadorUserID, Professional.Professional_MinimumAmount);
+                    Int64 NumberofDays = GetDiffrenceFrom(Professional.AmbassadorUserID, "PROFESSIONALS");
+                    List<AmbassadorActionsByDay> lstCurrentAmbassadorActions = GetProfessionalAmbassadorActions(Professional.AmbassadorUserID, Professional.Professional_MinimumAmount);
                     // Unique actions count distinct AdditionalInfo values, not rows.
                     int countunique = lstCurrentAmbassadorActions.Select(o => o.AdditionalInfo).Distinct().Count();
 
@@ -1301,13 +1277,11 @@ namespace lorbeLor
                 {
                     System.IO.Directory.CreateDirectory(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, @"App_Data/AmbassadorReport/"));
                 }
-                int assesid = 0;
                 InsertLogs("ExportAmbassadortoExcel", " Regulardt" + serializeToJSON(Regulardt));
                 InsertLogs("ExportAmbassadortoExcel", " Professionaldt" + serializeToJSON(Professionaldt));
                 string Date = DateTime.Now.ToString("yyyyMMdd");
 
                 StringBuilder sb = new StringBuilder();
-                StringBuilder ProfessionalLine = new StringBuilder();
 
                 // An empty section is skipped entirely, header included. Either table being null
                 // throws into the catch, and no mail is sent.
@@ -1550,10 +1524,8 @@ namespace lorbeLor
             {
                 SysConfig SysConfig = GetSysConfig();
                 int Triggerinterval = 0;
-                string strnow = DateTime.Now.ToString("yyMMddHHmmss");
                 string currentFormat = DateTime.Now.ToString("yyyyMMdd");
                 StringBuilder sb = new StringBuilder();
-                StringBuilder sd = new StringBuilder();
                 InsertLogs("ExportResultPushedNot", "Getting ExportResultPushedNot");
                 if (SysConfig != null)
                 {
@@ -1847,9 +1819,7 @@ namespace lorbeLor
             List<PushMarketingNotification> PushMarketingList = new List<PushMarketingNotification>();
             // The report covers yesterday only: DateCreated is matched by its yyMMdd prefix. Only
             // campaigns with Count above 200 are included.
-            DateTime dt = DateTime.Now;
-            dt = dt.AddDays(-1);
-            var Years = dt.ToString("yyMMdd");
+            string DatePrefix = DateTime.Now.AddDays(-1).ToString("yyMMdd");
             try
             {
                 InsertLogs("GetPushedMArketingNotification", "START No Parameters are available");
@@ -1857,7 +1827,7 @@ namespace lorbeLor
                 cmd = new SqlCommand();
                 string query = "select * from Push_Marketing_Notification where DateCreated like @DatePrefix and Count>200";
                 cmd.Connection = conn;
-                cmd.Parameters.AddWithValue("@DatePrefix", Years + "%");
+                cmd.Parameters.AddWithValue("@DatePrefix", DatePrefix + "%");
                 if (conn.State == ConnectionState.Open)
                 {
                     conn.Close();
@@ -2201,8 +2171,7 @@ namespace lorbeLor
         /// <returns></returns>
         public T deserializeJSON<T>(string str)
         {
-            T convObj = JSONserializer.Deserialize<T>(str);
-            return convObj;
+            return JSONserializer.Deserialize<T>(str);
         }
         #endregion
     }
