@@ -1391,7 +1391,7 @@ namespace lorbeLor
                 // Mail fails if GetMailParameters returned null, for example when the table is
                 // empty. The catch then returns false.
                 MailMessage msg = new MailMessage(Parameters.Mail_From, strTo, strSubject, "");
-                SmtpClient SMTPServer = new SmtpClient(Parameters.SMTP_IP.ToString(), (int)Parameters.SMTP_Port);
+                SmtpClient SMTPServer = new SmtpClient(Parameters.SMTP_IP, (int)Parameters.SMTP_Port);
                 SMTPServer.EnableSsl = Convert.ToBoolean(enablessl);
                 // The SMTP login reuses the sender address as the user name.
                 SMTPServer.Credentials = new NetworkCredential(Parameters.Mail_From, EmailCredential);
@@ -1657,7 +1657,7 @@ namespace lorbeLor
 
                     // Accuracy is the share of Total with a device result, in whole percent. For
                     // example, 150 counted of 200 total gives 75.
-                    double Accuracy = (Math.Round((Convert.ToDouble(res.SuccessIphones + res.FailedIphones + res.SuccessAndroid + res.FailedAndroid) / Convert.ToDouble(res.Total) * 100)));
+                    double Accuracy = Math.Round(Convert.ToDouble(res.SuccessIphones + res.FailedIphones + res.SuccessAndroid + res.FailedAndroid) / Convert.ToDouble(res.Total) * 100);
                     // Delivery ratio converts to double before dividing, so it keeps fractions.
                     // For example, 150 successes of 200 gives 75.00. A Total of zero yields NaN or
                     // infinity, not an exception.
