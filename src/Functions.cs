@@ -994,7 +994,7 @@ namespace lorbeLor
                         {
                             Int64 NumberofDays = GetDiffrenceFrom(CurrentClient.ClientUserID, "REGULAR");
                             // This value is computed but never written to the table.
-                            Int64 Deshardays = config.Regular_DemoDuration - NumberofDays;
+                            Int64 RemainingDemoDays = config.Regular_DemoDuration - NumberofDays;
 
                             List<AmbassadorActionsByDay> lstCurrentAmbassadorChildActions = GetAmbassadorChildActions(CurrentClient.ClientUserID, NumberofDays);
                             // Distinct descriptions are joined with '/'. For example, Pay, Pay and
@@ -1563,14 +1563,14 @@ namespace lorbeLor
                     NotficationResult res = new NotficationResult();
                     // Only the first Pushed_Notifications row per ThreadID is used, and duplicate
                     // rows are ignored. A missing row leaves every count at zero except Total.
-                    PushedNotifications ThreadID = PushedNotificationslst.Where(o => o.ThreadID == PushMarketingNotificationlst[i].ThreadID).FirstOrDefault();
+                    PushedNotifications PushedNotification = PushedNotificationslst.Where(o => o.ThreadID == PushMarketingNotificationlst[i].ThreadID).FirstOrDefault();
                     res.Total = PushMarketingNotificationlst[i].Count;
                     List<MarketingData> MarketingDatalst = new List<MarketingData>();
-                    if (ThreadID != null)
+                    if (PushedNotification != null)
                     {
                         // Data is expected to be a JSON array of per-device results. Malformed
                         // JSON throws and aborts the whole report.
-                        MarketingDatalst = JsonConvert.DeserializeObject<List<MarketingData>>(ThreadID.Data);
+                        MarketingDatalst = JsonConvert.DeserializeObject<List<MarketingData>>(PushedNotification.Data);
                         if (MarketingDatalst != null)
                         {
                             foreach (MarketingData device in MarketingDatalst)
